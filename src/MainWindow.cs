@@ -1,0 +1,238 @@
+using Microsoft.Win32;
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Markup;
+using System.Windows.Media;
+
+namespace ZoneHelper {
+    /// <summary>
+    /// The main window, built in code like the start-up dialogs. Its content is built anew from
+    /// the preferences whenever the language or the selected profile changes, so every text and
+    /// field always shows the current model.
+    /// </summary>
+    internal sealed class MainWindow : Window {
+        readonly Preferences preferences;
+        readonly DateTimeOffset license;
+        readonly string uiTest;
+        readonly StackPanel root = new StackPanel { Margin = new Thickness(16) };
+        Match match;
+        Profile selected;
+
+        public MainWindow(Preferences preferences, Match match, DateTimeOffset license, string uiTest) {
+            this.preferences = preferences; this.match = match; this.license = license; this.uiTest = uiTest;
+            Resources.MergedDictionaries.Add((ResourceDictionary) XamlReader.Parse(Theme.Resources));
+            Title = "Fortnite Zone Helper";
+            Width = 900; Height = 820; WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            var bounds = preferences.Bounds;
+            if (bounds != null) { WindowStartupLocation = WindowStartupLocation.Manual; Left = bounds[0]; Top = bounds[1]; Width = bounds[2]; Height = bounds[3]; }
+            if (preferences.Maximized) WindowState = WindowState.Maximized;
+            if (preferences.Profiles.Count == 0) preferences.Profiles.Add(NewProfile());
+            selected = preferences.Profiles.FirstOrDefault(p => p.Id == preferences.Selected) ?? preferences.Profiles[0];
+            preferences.Selected = selected.Id;
+            Content = new ScrollViewer { Content = root, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+            Build();
+            Loaded += delegate {
+                if (preferences.Guided) return;
+                MessageBox.Show(this, string.Format(t("{0} начинает матч, {1} ставит его на паузу и продолжает, а {2}, удержанная секунду, сбрасывает его; клавиши работают и в игре. Перед каждой зоной поверх игры появляются карточки с заметками к ней.",
+                    "{0} starts a match, {1} pauses and resumes it, and {2}, held for a second, resets it; the keys work inside the game too. Before each zone, cards with its notes appear on top of the game."),
+                    selected.Keys[0], selected.Keys[1], selected.Keys[2]), Title, MessageBoxButton.OK, MessageBoxImage.Information);
+                preferences.Guided = true; Save();
+            };
+            Closing += delegate {
+                // RestoreBounds keeps the normal placement while the window is maximized; it is
+                // empty before the window was shown, and an infinite bound would make Store.Valid
+                // drop the whole settings file.
+                var place = RestoreBounds;
+                if (!place.IsEmpty) preferences.Bounds = new[] { place.Left, place.Top, place.Width, place.Height };
+                preferences.Maximized = WindowState == WindowState.Maximized;
+                if (preferences.Autosave) Save();
+                WriteMatch();
+            };
+            // Program runs the application with OnExplicitShutdown, so the process ends only here.
+            Closed += delegate { Application.Current.Shutdown(); };
+        }
+
+        string t(string ru, string en) => preferences.Language == "ru" ? ru : en;
+
+        Profile NewProfile() {
+            var profile = new Profile { Name = t("Профиль ", "Profile ") + (preferences.Profiles.Count + 1), BusSeconds = StormTiming.BusSeconds, FirstZoneDelay = StormTiming.FirstZoneDelay };
+            foreach (var zone in profile.Zones) zone.UseDefaultTiming = true;
+            return profile;
+        }
+
+        void Build() {
+            root.Children.Clear();
+            root.LayoutTransform = new ScaleTransform(preferences.Scale / 100.0, preferences.Scale / 100.0);
+            root.Children.Add(Section(t("Профиль", "Profile"), ProfilePanel()));
+            root.Children.Add(Section(t("Зоны", "Zones"), ZonePanel()));
+            root.Children.Add(Section(t("Настройки", "Settings"), SettingsPanel()));
+        }
+
+        UIElement ProfilePanel() {
+            var list = new ComboBox { ItemsSource = preferences.Profiles.Select(p => p.Name).ToList(), SelectedIndex = preferences.Profiles.IndexOf(selected), MinWidth = 220, Margin = new Thickness(0, 0, 8, 6) };
+            list.SelectionChanged += delegate { Select(preferences.Profiles[list.SelectedIndex]); };
+            var remove = Press(t("Удалить", "Delete"), () => { preferences.Profiles.Remove(selected); Select(preferences.Profiles[0]); });
+            remove.IsEnabled = preferences.Profiles.Count > 1;
+            var name = new TextBox { Text = selected.Name, MinWidth = 220, Margin = new Thickness(0, 0, 8, 6) };
+            var rename = Press(t("Переименовать", "Rename"), () => { if (Try(p => p.Name = name.Text)) Build(); else Refused(name); });
+            return Rows(Row(list, Press(t("Новый", "New"), () => { var profile = NewProfile(); preferences.Profiles.Add(profile); Select(profile); }), remove,
+                Press(t("Импорт…", "Import…"), Import), Press(t("Экспорт…", "Export…"), Export)), Row(name, rename));
+        }
+
+        UIElement ZonePanel() {
+            var grid = new Grid();
+            for (var column = 0; column < 6; column++) grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            for (var row = 0; row < 13; row++) grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            grid.ColumnDefinitions[5].Width = new GridLength(1, GridUnitType.Star);
+            var headers = new[] { t("Зона", "Zone"), t("По записи", "Recorded"), t("Интервал, с", "Interval, s"), t("Заранее, с", "Lead, s"), t("Показ, с", "Shown, s"), t("Заметки, по одной в строке", "Notes, one a line") };
+            for (var column = 0; column < 6; column++) Cell(grid, Caption(headers[column]), 0, column);
+            for (var index = 0; index < 12; index++) {
+                var zone = selected.Zones[index]; var i = index;
+                var interval = Field("", text => Try(p => p.Zones[i].Interval = int.Parse(text)));
+                // The field is disabled while its text is set, so Field doesn't apply what is only
+                // shown; while the recorded timing is on, it stays disabled.
+                Action show = () => { interval.IsEnabled = false; interval.Text = (zone.UseDefaultTiming ? StormTiming.Interval(zone, i) : zone.Interval).ToString(); interval.IsEnabled = !zone.UseDefaultTiming; };
+                show();
+                Cell(grid, Caption((index + 1).ToString()), index + 1, 0);
+                Cell(grid, Toggle("", zone.UseDefaultTiming, on => { Try(p => p.Zones[i].UseDefaultTiming = on); show(); }), index + 1, 1);
+                Cell(grid, interval, index + 1, 2);
+                Cell(grid, Field(zone.Lead.ToString(), text => Try(p => p.Zones[i].Lead = int.Parse(text))), index + 1, 3);
+                Cell(grid, Field(zone.Duration.ToString(), text => Try(p => p.Zones[i].Duration = int.Parse(text))), index + 1, 4);
+                var notes = Field(string.Join(Environment.NewLine, zone.Notes), text => Try(p => p.Zones[i].Notes = text.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None).ToList()));
+                notes.AcceptsReturn = true; notes.TextWrapping = TextWrapping.Wrap;
+                Cell(grid, notes, index + 1, 5);
+            }
+            return Rows(Row(Caption(t("Автобус, с", "Bus, s")), Field(selected.BusSeconds.ToString(), text => Try(p => p.BusSeconds = int.Parse(text))),
+                Caption(t("До первой зоны, с", "Before the first zone, s")), Field(selected.FirstZoneDelay.ToString(), text => Try(p => p.FirstZoneDelay = int.Parse(text)))), grid);
+        }
+
+        UIElement SettingsPanel() {
+            var save = Press(t("Сохранить", "Save"), Save);
+            save.IsEnabled = !preferences.Autosave;
+            bool autostart = false;
+            try { autostart = Native.Autostart; } catch (Exception error) { Store.Log(error); }
+            return Rows(
+                Row(Caption(t("Язык", "Language")), Choice(new[] { "ru", "en" }, preferences.Language, value => { preferences.Language = value; Changed(); Build(); }),
+                    Caption(t("Масштаб, %", "Scale, %")), Choice(new[] { "80", "90", "100", "110", "125", "150" }, preferences.Scale.ToString(), value => { preferences.Scale = int.Parse(value); Changed(); Build(); })),
+                // Switching Autosave is written either way, so the choice itself survives a restart.
+                Row(Toggle(t("Автосохранение", "Autosave"), preferences.Autosave, on => { preferences.Autosave = on; save.IsEnabled = !on; Save(); }), save),
+                Row(Toggle(t("Запускать вместе с Windows", "Start with Windows"), autostart, on => { try { Native.Autostart = on; } catch (Exception error) { Store.Log(error); } })),
+                Row(Caption(t("Лицензия действует до ", "Licence valid until ") + license.ToLocalTime().ToString("g", CultureInfo.GetCultureInfo(preferences.Language)))));
+        }
+
+        void Select(Profile profile) {
+            selected = profile; preferences.Selected = profile.Id;
+            Changed(); Build();
+        }
+
+        /// <summary>
+        /// Applies a change to a copy of the selected profile first: settings.json must never hold
+        /// a profile that Store.Valid refuses, or Store.Recover drops every profile at the next
+        /// start.
+        /// </summary>
+        bool Try(Action<Profile> change) {
+            var copy = Store.Clone(selected); change(copy);
+            if (!Store.Valid(copy)) return false;
+            change(selected); Changed(); return true;
+        }
+
+        void Changed() { if (preferences.Autosave) Save(); }
+
+        void Save() {
+            try { Store.Write(Store.SettingsPath, preferences); } catch (Exception error) { Store.Log(error); }
+        }
+
+        void WriteMatch() {
+            try { Store.Write(Store.MatchPath, match); } catch (Exception error) { Store.Log(error); }
+        }
+
+        void Import() {
+            var dialog = new OpenFileDialog { Filter = t("Профиль", "Profile") + " (*.zoneprofile)|*.zoneprofile" };
+            if (dialog.ShowDialog(this) != true) return;
+            try {
+                var profile = Store.Import(dialog.FileName);
+                // A profile imported twice stays beside the first copy instead of sharing its Id.
+                if (preferences.Profiles.Any(p => p.Id == profile.Id)) profile.Id = Guid.NewGuid().ToString("N");
+                preferences.Profiles.Add(profile); Select(profile);
+            } catch (Exception error) {
+                Store.Log(error);
+                MessageBox.Show(this, t("Файл не читается или изменён после экспорта.", "The file can't be read or was changed after export."), Title, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        void Export() {
+            var dialog = new SaveFileDialog { Filter = t("Профиль", "Profile") + " (*.zoneprofile)|*.zoneprofile", DefaultExt = ".zoneprofile" };
+            if (dialog.ShowDialog(this) != true) return;
+            try { Store.Export(dialog.FileName, selected); } catch (Exception error) {
+                Store.Log(error);
+                MessageBox.Show(this, t("Не удалось записать файл.", "Could not write the file."), Title, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        Expander Section(string header, UIElement content) => new Expander { Header = header, Content = content, IsExpanded = true, Margin = new Thickness(0, 0, 0, 14) };
+
+        static StackPanel Rows(params UIElement[] rows) {
+            var panel = new StackPanel { Margin = new Thickness(4, 8, 0, 0) };
+            foreach (var row in rows) panel.Children.Add(row);
+            return panel;
+        }
+
+        static WrapPanel Row(params UIElement[] items) {
+            var panel = new WrapPanel();
+            foreach (var item in items) panel.Children.Add(item);
+            return panel;
+        }
+
+        static void Cell(Grid grid, UIElement element, int row, int column) {
+            Grid.SetRow(element, row); Grid.SetColumn(element, column); grid.Children.Add(element);
+        }
+
+        static TextBlock Caption(string text) => new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 6) };
+
+        static Button Press(string text, Action click) {
+            var button = new Button { Content = text, Margin = new Thickness(0, 0, 8, 6) };
+            button.Click += delegate { click(); };
+            return button;
+        }
+
+        /// <summary>
+        /// The theme doesn't restyle CheckBox, whose default text is black, so it takes the
+        /// theme's window text colour.
+        /// </summary>
+        static CheckBox Toggle(string text, bool value, Action<bool> changed) {
+            var box = new CheckBox { Content = text, IsChecked = value, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 6) };
+            box.SetResourceReference(Control.ForegroundProperty, SystemColors.WindowTextBrushKey);
+            box.Click += delegate { changed(box.IsChecked == true); };
+            return box;
+        }
+
+        static ComboBox Choice(string[] items, string value, Action<string> chosen) {
+            var box = new ComboBox { ItemsSource = items, SelectedItem = value, MinWidth = 80, Margin = new Thickness(0, 0, 12, 6) };
+            box.SelectionChanged += delegate { chosen((string) box.SelectedItem); };
+            return box;
+        }
+
+        /// <summary>
+        /// A field that applies its text on every edit while it is enabled; apply returns false,
+        /// or throws on text that isn't a number, when the value isn't kept.
+        /// </summary>
+        TextBox Field(string text, Func<string, bool> apply) {
+            var box = new TextBox { Text = text, MinWidth = 64, Margin = new Thickness(0, 0, 8, 6) };
+            box.TextChanged += delegate {
+                if (!box.IsEnabled) return;
+                bool kept;
+                try { kept = apply(box.Text); } catch (FormatException) { kept = false; } catch (OverflowException) { kept = false; }
+                if (kept) { box.ClearValue(Control.BorderBrushProperty); box.ToolTip = null; } else Refused(box);
+            };
+            return box;
+        }
+
+        void Refused(TextBox box) {
+            box.BorderBrush = Brushes.OrangeRed;
+            box.ToolTip = t("Не сохранено: значение вне допустимых пределов.", "Not saved: the value is out of range.");
+        }
+    }
+}
