@@ -1,11 +1,14 @@
 using Microsoft.Win32;
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
 using System.Windows.Markup;
 using System.Windows.Media;
+using System.Windows.Threading;
 
 namespace ZoneHelper {
     /// <summary>
@@ -18,8 +21,22 @@ namespace ZoneHelper {
         readonly DateTimeOffset license;
         readonly string uiTest;
         readonly StackPanel root = new StackPanel { Margin = new Thickness(16) };
+        readonly OverlayWindow overlay;
+        readonly Sounds sounds;
+        readonly DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
+        // The cards on the overlay: each zone's index and the end of its display window on
+        // Native.Now's clock.
+        readonly List<KeyValuePair<int, double>> shown = new List<KeyValuePair<int, double>>();
+        // Per hotkey slot: 0 registered, 1 not a key combination, 2 held by another slot or
+        // program, 3 not registered by Apply.
+        readonly int[] keyState = new int[3];
         Match match;
         Profile selected;
+        Hotkeys hotkeys;
+        double? resetSince, slept;
+        bool alertFailed;
+        TextBlock status;
+        Button start, pause, reset, earlier, later;
 
         public MainWindow(Preferences preferences, Match match, DateTimeOffset license, string uiTest) {
             this.preferences = preferences; this.match = match; this.license = license; this.uiTest = uiTest;
@@ -33,7 +50,18 @@ namespace ZoneHelper {
             selected = preferences.Profiles.FirstOrDefault(p => p.Id == preferences.Selected) ?? preferences.Profiles[0];
             preferences.Selected = selected.Id;
             Content = new ScrollViewer { Content = root, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+            overlay = new OverlayWindow();
+            sounds = new Sounds(() => { alertFailed = true; Refresh(); });
             Build();
+            // The first tick runs before anything can start a match, so only a match read back
+            // after a restart is skipped by it.
+            Tick();
+            timer.Tick += delegate { Tick(); };
+            timer.Start();
+            SourceInitialized += delegate {
+                hotkeys = new Hotkeys(HwndSource.FromHwnd(new WindowInteropHelper(this).Handle), Command);
+                ApplyKeys(); Build();
+            };
             Loaded += delegate {
                 if (preferences.Guided) return;
                 MessageBox.Show(this, string.Format(t("{0} начинает матч, {1} ставит его на паузу и продолжает, а {2}, удержанная секунду, сбрасывает его; клавиши работают и в игре. Перед каждой зоной поверх игры появляются карточки с заметками к ней.",
@@ -49,7 +77,9 @@ namespace ZoneHelper {
                 if (!place.IsEmpty) preferences.Bounds = new[] { place.Left, place.Top, place.Width, place.Height };
                 preferences.Maximized = WindowState == WindowState.Maximized;
                 if (preferences.Autosave) Save();
-                WriteMatch();
+                timer.Stop(); WriteMatch();
+                // Dismiss stops a fade first, whose timer would otherwise hide the closed overlay.
+                hotkeys.Dispose(); overlay.Dismiss(true); overlay.Close(); sounds.Close();
             };
             // Program runs the application with OnExplicitShutdown, so the process ends only here.
             Closed += delegate { Application.Current.Shutdown(); };
@@ -66,9 +96,111 @@ namespace ZoneHelper {
         void Build() {
             root.Children.Clear();
             root.LayoutTransform = new ScaleTransform(preferences.Scale / 100.0, preferences.Scale / 100.0);
+            root.Children.Add(Section(t("Матч", "Match"), MatchPanel()));
             root.Children.Add(Section(t("Профиль", "Profile"), ProfilePanel()));
             root.Children.Add(Section(t("Зоны", "Zones"), ZonePanel()));
             root.Children.Add(Section(t("Настройки", "Settings"), SettingsPanel()));
+        }
+
+        UIElement MatchPanel() {
+            status = Caption("");
+            start = Press(t("Старт", "Start"), () => Command(0));
+            pause = Press("", () => Command(1));
+            reset = Press(t("Сброс", "Reset"), Reset);
+            earlier = Press(t("−1 с", "−1 s"), () => Correct(-1));
+            later = Press(t("+1 с", "+1 s"), () => Correct(1));
+            var keys = Row(Caption(t("Горячие клавиши:", "Hotkeys:")));
+            var names = new[] { t("старт", "start"), t("пауза", "pause"), t("сброс (держать секунду)", "reset (hold a second)") };
+            for (var slot = 0; slot < 3; slot++) { keys.Children.Add(Caption(names[slot])); keys.Children.Add(KeyField(slot)); }
+            Refresh();
+            return Rows(status, Row(start, pause, reset, earlier, later), keys);
+        }
+
+        /// <summary>
+        /// A hotkey field is applied when it loses the focus, so a combination is not registered
+        /// key by key while it is typed.
+        /// </summary>
+        UIElement KeyField(int slot) {
+            var box = new TextBox { Text = selected.Keys[slot], MinWidth = 90, Margin = new Thickness(0, 0, 4, 6) };
+            var note = Caption(KeyNote(slot));
+            box.LostKeyboardFocus += delegate {
+                try { keyState[slot] = hotkeys.Set(slot, box.Text) ? 0 : 2; } catch (FormatException) { keyState[slot] = 1; }
+                if (keyState[slot] == 0) { selected.Keys[slot] = box.Text; Changed(); }
+                note.Text = KeyNote(slot);
+            };
+            return Row(box, note);
+        }
+
+        string KeyNote(int slot) => new[] { "", t("не сочетание клавиш", "not a key combination"), t("занято другой командой или программой", "taken by another command or program"), t("не назначено", "not registered") }[keyState[slot]];
+
+        void ApplyKeys() {
+            var failures = hotkeys.Apply(selected.Keys);
+            for (var slot = 0; slot < 3; slot++) keyState[slot] = failures.Contains(slot) ? 3 : 0;
+        }
+
+        /// <summary>
+        /// The slot index is what Hotkeys hands in: 0 starts, 1 pauses or resumes, 2 resets once
+        /// its combination has been held for a second (checked by Tick), so a slip of a finger in
+        /// the game can't wipe the match.
+        /// </summary>
+        void Command(int slot) {
+            var now = Native.Now;
+            if (slot == 2) { resetSince = now; return; }
+            if (slot == 0 && !match.Start(selected, now)) return;
+            if (slot == 1) match.Pause(now);
+            WriteMatch(); Refresh();
+        }
+
+        void Reset() {
+            match = new Match(); shown.Clear(); overlay.Dismiss(true);
+            WriteMatch(); Refresh();
+        }
+
+        void Correct(int delta) {
+            match.Correct(delta, Native.Now);
+            WriteMatch(); Refresh();
+        }
+
+        /// <summary>
+        /// The profile the match was started from gives the overlay and the alert; the selected
+        /// one stands in when it was deleted.
+        /// </summary>
+        Profile MatchProfile() => preferences.Profiles.FirstOrDefault(p => match.Profile != null && p.Id == match.Profile.Id) ?? selected;
+
+        void Tick() {
+            var now = Native.Now; var sleep = Native.SleepOffset;
+            if (resetSince.HasValue && !hotkeys.Reset.Held) resetSince = null;
+            else if (resetSince.HasValue && now - resetSince.Value >= 1) { resetSince = null; Reset(); }
+            // SleepOffset is the difference of two clocks read one after the other, so it wobbles
+            // by milliseconds from tick to tick; only a jump of over a second means the computer
+            // slept, and the zones it passed meanwhile are not replayed.
+            var skip = !slept.HasValue || sleep - slept.Value > 1; slept = sleep;
+            var elapsed = match.Elapsed(now); var state = match.State;
+            var added = match.Advance(now, skip);
+            // A card stays until its display window ends: from Lead seconds before the zone's time
+            // for Duration seconds.
+            foreach (var index in added) shown.Add(new KeyValuePair<int, double>(index, now - elapsed + Math.Max(0, match.Times[index] - match.Profile.Zones[index].Lead) + match.Profile.Zones[index].Duration));
+            shown.RemoveAll(card => card.Value < now);
+            var profile = MatchProfile();
+            if (added.Count > 0) { alertFailed = false; sounds.Play(profile.Audio, false); }
+            if (added.Count > 0 || match.State != state) WriteMatch();
+            if (shown.Count > 0) overlay.Render(profile.Overlay, shown.Select(card => new CardData(card.Key + 1, match.Times[card.Key] - elapsed, match.Profile.Zones[card.Key].Notes)).ToList(), shown.Max(card => card.Value));
+            else if (now > overlay.End) overlay.Dismiss(false);
+            Refresh();
+        }
+
+        void Refresh() {
+            var elapsed = match.Elapsed(Native.Now);
+            var state = match.State == Match.Running ? t("идёт", "running") : match.State == Match.Paused ? t("на паузе", "paused") : match.State == Match.Ended ? t("окончен", "ended") : t("не начат", "not started");
+            var text = (match.Started ? match.Profile.Name : selected.Name) + " — " + state;
+            if (match.Started) text += " — " + DisplayTime.Format(elapsed);
+            var next = match.Started ? Array.FindIndex(match.Times, time => time > elapsed) : -1;
+            if (next >= 0) text += " — " + t("зона ", "zone ") + (next + 1) + t(" через ", " in ") + DisplayTime.Format(match.Times[next] - elapsed);
+            if (alertFailed) text += Environment.NewLine + t("Сигнал не удалось воспроизвести.", "The alert could not play.");
+            status.Text = text;
+            start.IsEnabled = !match.Started; reset.IsEnabled = match.Started;
+            pause.IsEnabled = earlier.IsEnabled = later.IsEnabled = match.Active;
+            pause.Content = match.State == Match.Paused ? t("Продолжить", "Resume") : t("Пауза", "Pause");
         }
 
         UIElement ProfilePanel() {
@@ -125,7 +257,7 @@ namespace ZoneHelper {
 
         void Select(Profile profile) {
             selected = profile; preferences.Selected = profile.Id;
-            Changed(); Build();
+            ApplyKeys(); Changed(); Build();
         }
 
         /// <summary>
