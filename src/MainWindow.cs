@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -33,6 +34,7 @@ namespace ZoneHelper {
         Match match;
         Profile selected;
         Hotkeys hotkeys;
+        Preview preview;
         double? resetSince, slept;
         bool alertFailed;
         TextBlock status;
@@ -99,6 +101,8 @@ namespace ZoneHelper {
             root.Children.Add(Section(t("Матч", "Match"), MatchPanel()));
             root.Children.Add(Section(t("Профиль", "Profile"), ProfilePanel()));
             root.Children.Add(Section(t("Зоны", "Zones"), ZonePanel()));
+            root.Children.Add(Section(t("Оверлей", "Overlay"), OverlayPanel()));
+            root.Children.Add(Section(t("Сигнал", "Alert"), AlertPanel()));
             root.Children.Add(Section(t("Настройки", "Settings"), SettingsPanel()));
         }
 
@@ -244,15 +248,67 @@ namespace ZoneHelper {
         UIElement SettingsPanel() {
             var save = Press(t("Сохранить", "Save"), Save);
             save.IsEnabled = !preferences.Autosave;
+            var scales = new[] { "80", "90", "100", "110", "125", "150" };
             bool autostart = false;
             try { autostart = Native.Autostart; } catch (Exception error) { Store.Log(error); }
             return Rows(
-                Row(Caption(t("Язык", "Language")), Choice(new[] { "ru", "en" }, preferences.Language, value => { preferences.Language = value; Changed(); Build(); }),
-                    Caption(t("Масштаб, %", "Scale, %")), Choice(new[] { "80", "90", "100", "110", "125", "150" }, preferences.Scale.ToString(), value => { preferences.Scale = int.Parse(value); Changed(); Build(); })),
+                Row(Caption(t("Язык", "Language")), Choice(new[] { "ru", "en" }, new[] { "Русский", "English" }, preferences.Language, value => { preferences.Language = value; Changed(); Build(); }),
+                    Caption(t("Масштаб, %", "Scale, %")), Choice(scales, scales, preferences.Scale.ToString(), value => { preferences.Scale = int.Parse(value); Changed(); Build(); })),
                 // Switching Autosave is written either way, so the choice itself survives a restart.
                 Row(Toggle(t("Автосохранение", "Autosave"), preferences.Autosave, on => { preferences.Autosave = on; save.IsEnabled = !on; Save(); }), save),
                 Row(Toggle(t("Запускать вместе с Windows", "Start with Windows"), autostart, on => { try { Native.Autostart = on; } catch (Exception error) { Store.Log(error); } })),
                 Row(Caption(t("Лицензия действует до ", "Licence valid until ") + license.ToLocalTime().ToString("g", CultureInfo.GetCultureInfo(preferences.Language)))));
+        }
+
+        /// <summary>
+        /// Preview and Cards hold the selected profile's OverlayOptions object itself, so every
+        /// change is made to it in place; the tick re-renders showing cards with it.
+        /// </summary>
+        UIElement OverlayPanel() {
+            var options = selected.Overlay;
+            preview = new Preview(options, () => { preview.InvalidateVisual(); Changed(); });
+            var screens = new[] { "" }.Concat(System.Windows.Forms.Screen.AllScreens.Select(screen => screen.DeviceName)).ToArray();
+            var labels = screens.Select(name => name == "" ? t("основной", "primary") : name).ToArray();
+            return Rows(preview,
+                Row(Caption(t("Экран", "Screen")), Choice(screens, labels, options.Screen, name => Try(p => p.Overlay.Screen = name)),
+                    Caption(t("Отступ, px (−1 — авто)", "Margin, px (−1 automatic)")), Field(options.Margin.ToString(), text => Try(p => p.Overlay.Margin = int.Parse(text)))),
+                Row(Caption(t("Фон", "Background")), Field(options.Background, text => Try(p => p.Overlay.Background = text)),
+                    Caption(t("Текст", "Text")), Field(options.Foreground, text => Try(p => p.Overlay.Foreground = text)),
+                    Caption(t("Свечение", "Glow")), Field(options.GlowColor, text => Try(p => p.Overlay.GlowColor = text))),
+                Row(Caption(t("Непрозрачность фона, %", "Background opacity, %")), Field(options.BackgroundAlpha.ToString(), text => Try(p => p.Overlay.BackgroundAlpha = int.Parse(text))),
+                    Caption(t("текста, %", "text, %")), Field(options.ForegroundAlpha.ToString(), text => Try(p => p.Overlay.ForegroundAlpha = int.Parse(text))),
+                    Caption(t("Сила свечения, %", "Glow power, %")), Field(options.GlowPower.ToString(), text => Try(p => p.Overlay.GlowPower = int.Parse(text)))),
+                Row(Toggle(t("Рамка", "Border"), options.Border, on => Try(p => p.Overlay.Border = on)), Toggle(t("Свечение", "Glow"), options.Glow, on => Try(p => p.Overlay.Glow = on)),
+                    Toggle(t("Анимация", "Animation"), options.Animate, on => Try(p => p.Overlay.Animate = on)),
+                    Caption(t("Длительность, мс", "Duration, ms")), Field(options.AnimationMs.ToString(), text => Try(p => p.Overlay.AnimationMs = int.Parse(text)))));
+        }
+
+        UIElement AlertPanel() {
+            var audio = selected.Audio;
+            // Custom is offered once a custom sound is set.
+            var count = audio.CustomBase64 == null ? 3 : 4;
+            return Rows(
+                Row(Toggle(t("Включён", "Enabled"), audio.Enabled, on => Try(p => p.Audio.Enabled = on)),
+                    Caption(t("Громкость, %", "Volume, %")), Field(audio.Volume.ToString(), text => Try(p => p.Audio.Volume = int.Parse(text))),
+                    Caption(t("Звук", "Sound")), Choice(new[] { "Signal", "Chime", "Pulse", "Custom" }.Take(count).ToArray(), new[] { t("Сигнал", "Signal"), t("Колокольчик", "Chime"), t("Пульс", "Pulse"), audio.CustomName }.Take(count).ToArray(), audio.Preset, preset => Try(p => p.Audio.Preset = preset))),
+                // Test plays even while the alert is off, as an audition.
+                Row(Press(t("Выбрать файл…", "Choose a file…"), ChooseSound), Press(t("Проверить", "Test"), () => { alertFailed = false; sounds.Play(selected.Audio, true); })));
+        }
+
+        void ChooseSound() {
+            var dialog = new OpenFileDialog { Filter = t("Звук", "Sound") + " (*.wav;*.mp3;*.wma;*.m4a)|*.wav;*.mp3;*.wma;*.m4a" };
+            if (dialog.ShowDialog(this) != true) return;
+            var refused = t("Нужен файл WAV, MP3, WMA или M4A не больше 12 МБ.", "Choose a WAV, MP3, WMA or M4A file of at most 12 MB.");
+            try {
+                // The size is checked before the file is read, so an oversized one is never loaded.
+                if (new FileInfo(dialog.FileName).Length > Store.AudioLimit) { MessageBox.Show(this, refused, Title, MessageBoxButton.OK, MessageBoxImage.Warning); return; }
+                var name = Path.GetFileName(dialog.FileName); var data = Convert.ToBase64String(File.ReadAllBytes(dialog.FileName));
+                if (Try(p => { p.Audio.CustomName = name; p.Audio.CustomBase64 = data; p.Audio.Preset = "Custom"; })) Build();
+                else MessageBox.Show(this, refused, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            } catch (Exception error) {
+                Store.Log(error);
+                MessageBox.Show(this, t("Файл не читается.", "The file can't be read."), Title, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         void Select(Profile profile) {
@@ -268,7 +324,7 @@ namespace ZoneHelper {
         bool Try(Action<Profile> change) {
             var copy = Store.Clone(selected); change(copy);
             if (!Store.Valid(copy)) return false;
-            change(selected); Changed(); return true;
+            change(selected); preview.InvalidateVisual(); Changed(); return true;
         }
 
         void Changed() { if (preferences.Autosave) Save(); }
@@ -341,9 +397,9 @@ namespace ZoneHelper {
             return box;
         }
 
-        static ComboBox Choice(string[] items, string value, Action<string> chosen) {
-            var box = new ComboBox { ItemsSource = items, SelectedItem = value, MinWidth = 80, Margin = new Thickness(0, 0, 12, 6) };
-            box.SelectionChanged += delegate { chosen((string) box.SelectedItem); };
+        static ComboBox Choice(string[] values, string[] labels, string value, Action<string> chosen) {
+            var box = new ComboBox { ItemsSource = labels, SelectedIndex = Array.IndexOf(values, value), MinWidth = 80, Margin = new Thickness(0, 0, 12, 6) };
+            box.SelectionChanged += delegate { chosen(values[box.SelectedIndex]); };
             return box;
         }
 
