@@ -4,7 +4,10 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Automation.Peers;
+using System.Windows.Automation.Provider;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Markup;
@@ -66,11 +69,12 @@ namespace ZoneHelper {
             };
             Loaded += delegate {
                 if (preferences.Guided) return;
-                MessageBox.Show(this, string.Format(t("{0} начинает матч, {1} ставит его на паузу и продолжает, а {2}, удержанная секунду, сбрасывает его; клавиши работают и в игре. Перед каждой зоной поверх игры появляются карточки с заметками к ней.",
-                    "{0} starts a match, {1} pauses and resumes it, and {2}, held for a second, resets it; the keys work inside the game too. Before each zone, cards with its notes appear on top of the game."),
+                MessageBox.Show(this, string.Format(t("{0} начинает матч, {1} ставит его на паузу и продолжает, а {2}, удержанная секунду, сбрасывает его; клавиши работают и в игре. Перед каждой зоной поверх игры появляются карточки с заметками к ней; их место и вид задаются в разделе «Оверлей».",
+                    "{0} starts a match, {1} pauses and resumes it, and {2}, held for a second, resets it; the keys work inside the game too. Before each zone, cards with its notes appear on top of the game; the Overlay section sets their place and look."),
                     selected.Keys[0], selected.Keys[1], selected.Keys[2]), Title, MessageBoxButton.OK, MessageBoxImage.Information);
                 preferences.Guided = true; Save();
             };
+            if (uiTest != null) Loaded += delegate { UiTest(); };
             Closing += delegate {
                 // RestoreBounds keeps the normal placement while the window is maximized; it is
                 // empty before the window was shown, and an infinite bound would make Store.Valid
@@ -88,6 +92,63 @@ namespace ZoneHelper {
         }
 
         string t(string ru, string en) => preferences.Language == "ru" ? ru : en;
+
+        /// <summary>
+        /// One pass over the main path with nobody at the keyboard, for --ui-test: each step waits
+        /// on the dispatcher with a time limit, and its name tells where a failure happened. The
+        /// result goes to the file that Program handed in, and the exit code says it too.
+        /// </summary>
+        async void UiTest() {
+            var step = "first profile and hotkeys";
+            try {
+                await Until(() => preferences.Profiles.Count == 1 && preferences.Selected == preferences.Profiles[0].Id && hotkeys != null && keyState.All(state => state == 0));
+                step = "start";
+                // Zone 1 comes three seconds after the start, so its card is due at once.
+                selected.BusSeconds = selected.FirstZoneDelay = 0;
+                var zone = selected.Zones[0];
+                zone.UseDefaultTiming = false; zone.Interval = 3; zone.Notes = new List<string> { "UI TEST" };
+                Click(start);
+                await Until(() => match.State == Match.Running);
+                step = "overlay";
+                await Until(() => overlay.IsVisible && shown.Any(card => card.Key == 0));
+                var handle = new WindowInteropHelper(overlay).Handle;
+                Native.ScreenRect rect; Native.GetWindowRect(handle, out rect);
+                var bounds = Native.Screen(selected.Overlay.Screen).Bounds;
+                if (rect.Right <= rect.Left || rect.Bottom <= rect.Top || rect.Left < bounds.Left || rect.Top < bounds.Top || rect.Right > bounds.Right || rect.Bottom > bounds.Bottom) throw new InvalidOperationException("The overlay is empty or outside its screen");
+                // Clicks must go through the overlay to the game beneath it.
+                if (Native.WindowFromPoint(new Native.ScreenPoint((rect.Left + rect.Right) / 2, (rect.Top + rect.Bottom) / 2)) == handle) throw new InvalidOperationException("The overlay takes clicks");
+                step = "pause";
+                Click(pause);
+                await Until(() => match.State == Match.Paused);
+                Click(pause);
+                await Until(() => match.State == Match.Running);
+                step = "reset";
+                Click(reset);
+                await Until(() => match.State == Match.Idle && !overlay.IsVisible);
+                File.WriteAllText(uiTest, "PASS: profile, hotkeys, start, overlay, click-through, pause, reset");
+                Application.Current.Shutdown(0);
+            } catch (Exception error) {
+                File.WriteAllText(uiTest, "FAIL at " + step + ": " + error);
+                Application.Current.Shutdown(1);
+            }
+        }
+
+        /// <summary>
+        /// Waits on the dispatcher, never sleeping the UI thread, until the condition holds or ten
+        /// seconds have passed.
+        /// </summary>
+        static async Task Until(Func<bool> condition) {
+            var limit = DateTime.UtcNow.AddSeconds(10);
+            while (!condition()) {
+                if (DateTime.UtcNow > limit) throw new TimeoutException();
+                await Task.Delay(100);
+            }
+        }
+
+        /// <summary>
+        /// Presses a button through its automation peer, as a user's click would.
+        /// </summary>
+        static void Click(Button button) => ((IInvokeProvider) new ButtonAutomationPeer(button).GetPattern(PatternInterface.Invoke)).Invoke();
 
         Profile NewProfile() {
             var profile = new Profile { Name = t("Профиль ", "Profile ") + (preferences.Profiles.Count + 1), BusSeconds = StormTiming.BusSeconds, FirstZoneDelay = StormTiming.FirstZoneDelay };
@@ -420,7 +481,7 @@ namespace ZoneHelper {
 
         void Refused(TextBox box) {
             box.BorderBrush = Brushes.OrangeRed;
-            box.ToolTip = t("Не сохранено: значение вне допустимых пределов.", "Not saved: the value is out of range.");
+            box.ToolTip = t("Не сохранено: недопустимое значение.", "Not saved: the value isn't allowed.");
         }
     }
 }
