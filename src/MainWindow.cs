@@ -46,7 +46,7 @@ namespace ZoneHelper {
         public MainWindow(Preferences preferences, Match match, DateTimeOffset license, string uiTest) {
             this.preferences = preferences; this.match = match; this.license = license; this.uiTest = uiTest;
             Resources.MergedDictionaries.Add((ResourceDictionary) XamlReader.Parse(Theme.Resources));
-            Title = "Fortnite Zone Helper";
+            Title = "Zone Helper";
             Width = 900; Height = 820; WindowStartupLocation = WindowStartupLocation.CenterScreen;
             var bounds = preferences.Bounds;
             if (bounds != null) { WindowStartupLocation = WindowStartupLocation.Manual; Left = bounds[0]; Top = bounds[1]; Width = bounds[2]; Height = bounds[3]; }

@@ -62,7 +62,10 @@ namespace ZoneHelper.Tests {
             string sha;
             using (var hash = SHA256.Create()) sha = BitConverter.ToString(hash.ComputeHash(Encoding.UTF8.GetBytes(Store.Encode(digest)))).Replace("-", "");
             var path = Path.Combine(folder, "old.zoneprofile");
-            File.WriteAllText(path, Store.Encode(new { Format = "FortniteZoneHelper", Version = 1, Profile = profile, Sha256 = sha }));
+            Store.Export(path, profile);
+            var raw = Store.Decode<Dictionary<string, object>>(File.ReadAllText(path));
+            raw["Version"] = 1; raw["Sha256"] = sha;
+            File.WriteAllText(path, Store.Encode(raw));
             var imported = Store.Import(path);
             Assert.Equal("Old", imported.Name);
             Assert.Equal("CHECK LV", imported.Zones[3].Notes[0]);
