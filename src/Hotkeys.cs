@@ -16,7 +16,9 @@ namespace ZoneHelper {
             if (String.IsNullOrWhiteSpace(text)) return null;
             var parts = text.Split('+');
             Key key;
-            if (!Enum.TryParse(parts[parts.Length - 1], true, out key)) throw new FormatException("Invalid hotkey");
+            // Enum.TryParse also takes a number as the enum's value, so "Ctrl+1" would bind Key.Cancel;
+            // only a key's name is taken.
+            if (!Enum.GetNames(typeof(Key)).Contains(parts[parts.Length - 1].Trim(), StringComparer.OrdinalIgnoreCase) || !Enum.TryParse(parts[parts.Length - 1], true, out key)) throw new FormatException("Invalid hotkey");
             ModifierKeys modifiers = ModifierKeys.None;
             foreach (var part in parts.Take(parts.Length - 1))
                 switch (part.ToUpperInvariant()) {

@@ -55,6 +55,14 @@ namespace ZoneHelper.Tests {
         }
     }
 
+    public class BindingTests {
+        [Fact]
+        public void ParseRefusesANumberForTheKey() {
+            // "1" is the value of Key.Cancel, not the key 1, whose name is D1.
+            Assert.Throws<FormatException>(() => Binding.Parse("Ctrl+1"));
+        }
+    }
+
     public class DisplayTests {
         [Fact]
         public void FormatSwitchesToHoursPastAnHour() {
