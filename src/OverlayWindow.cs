@@ -56,8 +56,8 @@ internal sealed class OverlayWindow : Window {
             // User scale times DPI, shrunk until the 278-wide panel fits inside the gap. Example:
             // 1920x1080, gap 20, scale 1, DPI 1.5, height 400 gives min(1.5, 6.76, 2.6) = 1.5, so
             // 417x600.
-            double factor = Math.Min(settings.Scale * scale, Math.Min((double)(b.Width - gap * 2) / 278, (double)(b.Height - gap * 2) / height));
-            int w = (int)Math.Ceiling(278 * factor), h = (int)Math.Ceiling(height * factor);
+            double factor = Math.Min(settings.Scale * scale, Math.Min((b.Width - gap * 2) / Cards.CardWidth, (b.Height - gap * 2) / height));
+            int w = (int)Math.Ceiling(Cards.CardWidth * factor), h = (int)Math.Ceiling(height * factor);
             Content = new Viewbox { Child = cards, Stretch = System.Windows.Media.Stretch.Uniform };
             // Shown at zero opacity so the handle exists for SetWindowPos and the fade-in starts
             // from invisible.

@@ -43,14 +43,14 @@ internal sealed class Preview : FrameworkElement {
         // real placement.
         double gap = Math.Min(Math.Min(width, height) / 4, monitor * (options.Margin < 0 ? 20 : options.Margin));
         Rect safe = new Rect(display.X + gap, display.Y + gap, Math.Max(0, width - gap * 2), Math.Max(0, height - gap * 2));
-        double factor = Math.Min(options.Scale * monitor, Math.Min(safe.Width / 278, safe.Height / naturalHeight));
-        panel = new Rect(safe.X + (safe.Width - 278 * factor) * options.X, safe.Y + (safe.Height - naturalHeight * factor) * options.Y, 278 * factor, naturalHeight * factor);
+        double factor = Math.Min(options.Scale * monitor, Math.Min(safe.Width / Cards.CardWidth, safe.Height / naturalHeight));
+        panel = new Rect(safe.X + (safe.Width - Cards.CardWidth * factor) * options.X, safe.Y + (safe.Height - naturalHeight * factor) * options.Y, Cards.CardWidth * factor, naturalHeight * factor);
         DrawTerrain(dc, display);
         // When the gap leaves no room, factor is zero or negative and only the terrain is drawn.
         if (factor <= 0) return;
         // The demo is not in the visual tree, so it must be measured and arranged by hand or the
         // VisualBrush draws nothing.
-        Cards demo = new Cards(options, new[] { CardData.Example }); demo.Measure(new Size(278, naturalHeight)); demo.Arrange(new Rect(0, 0, 278, naturalHeight)); demo.UpdateLayout();
+        Cards demo = new Cards(options, new[] { CardData.Example }); demo.Measure(new Size(Cards.CardWidth, naturalHeight)); demo.Arrange(new Rect(0, 0, Cards.CardWidth, naturalHeight)); demo.UpdateLayout();
         VisualBrush brush = new VisualBrush(demo) { Stretch = System.Windows.Media.Stretch.Fill };
         dc.DrawRectangle(brush, new System.Windows.Media.Pen(Cards.Brush("#62E9F6", 100), 1), panel);
         // Handles go on the corners and edge midpoints; the centre is skipped.
@@ -100,7 +100,7 @@ internal sealed class Preview : FrameworkElement {
         double gap = Math.Min(Math.Min(display.Width, display.Height) / 4, (options.Margin < 0 ? 20 : options.Margin) * monitor);
         double left = panelAtPress.Left, top = panelAtPress.Top, width = panelAtPress.Width, height = panelAtPress.Height;
         if (edgeX == 0 && edgeY == 0) { left += delta.X; top += delta.Y; }
-        else { double horizontal = 1 + edgeX * delta.X / Math.Max(1, width), vertical = 1 + edgeY * delta.Y / Math.Max(1, height), ratio = edgeX == 0 ? vertical : edgeY == 0 ? horizontal : Math.Abs(horizontal - 1) > Math.Abs(vertical - 1) ? horizontal : vertical; options.Scale = Clamp(scaleAtPress * ratio, 0.25, 4); double f = Math.Min(options.Scale * monitor, Math.Min((display.Width - gap * 2) / 278, (display.Height - gap * 2) / naturalHeight)); width = 278 * f; height = naturalHeight * f; if (edgeX < 0) left = panelAtPress.Right - width; if (edgeY < 0) top = panelAtPress.Bottom - height; }
+        else { double horizontal = 1 + edgeX * delta.X / Math.Max(1, width), vertical = 1 + edgeY * delta.Y / Math.Max(1, height), ratio = edgeX == 0 ? vertical : edgeY == 0 ? horizontal : Math.Abs(horizontal - 1) > Math.Abs(vertical - 1) ? horizontal : vertical; options.Scale = Clamp(scaleAtPress * ratio, 0.25, 4); double f = Math.Min(options.Scale * monitor, Math.Min((display.Width - gap * 2) / Cards.CardWidth, (display.Height - gap * 2) / naturalHeight)); width = Cards.CardWidth * f; height = naturalHeight * f; if (edgeX < 0) left = panelAtPress.Right - width; if (edgeY < 0) top = panelAtPress.Bottom - height; }
         // Converts the pixel position back to a fraction. Math.Max(1, ...) avoids dividing by zero
         // when the panel fills the display.
         options.X = Clamp((left - display.Left - gap) / Math.Max(1, display.Width - width - gap * 2), 0, 1);
