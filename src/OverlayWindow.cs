@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
@@ -43,7 +44,7 @@ internal sealed class OverlayWindow : Window {
         System.Drawing.Rectangle b = screen.Bounds; double scale = Native.MonitorScale(screen);
         // Any change in settings, monitor bounds, DPI scale or card text forces a rebuild. Notes
         // are length-prefixed so "ab"+"c" and "a"+"bc" give different signatures.
-        string signature = Store.Encode(settings) + "|" + b + "|" + scale + "|" + string.Join("|", System.Linq.Enumerable.Select(data, d => d.Zone + ":" + string.Concat(System.Linq.Enumerable.Select(d.Notes, n => n.Length + ":" + n))));
+        string signature = Store.Encode(settings) + "|" + b + "|" + scale + "|" + string.Join("|", data.Select(d => d.Zone + ":" + string.Concat(d.Notes.Select(n => n.Length + ":" + n))));
         // A pending fade-out is cancelled and the window is faded back in.
         bool reveal = !IsVisible || fade.IsEnabled; if (fade.IsEnabled) fade.Stop();
         if (signature != layout) {
