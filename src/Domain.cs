@@ -4,21 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Interop;
-using System.Windows.Markup;
-using System.Windows.Threading;
 using System.Web.Script.Serialization;
 using System.Text.RegularExpressions;
-using System.Runtime.InteropServices;
-using System.Windows.Media.Animation;
-using System.Media;
-using Microsoft.Win32;
-using System.Windows.Automation;
-using System.Windows.Automation.Peers;
-using System.Runtime;
 
 namespace ZoneHelper
 {
@@ -261,7 +248,7 @@ namespace ZoneHelper
             // must be at least 1.
             if (p.Zones.Any(z => !(z != null && z.Interval >= 1 && z.Interval <= (z.WaitSeconds == null ? 86400 : 172800) && (z.WaitSeconds == null || ((z.WaitSeconds >= 0 || !z.WaitSeconds.HasValue) && (z.WaitSeconds <= 86400 || !z.WaitSeconds.HasValue)) && z.Interval - z.WaitSeconds.Value >= 1 && z.Interval - z.WaitSeconds.Value <= 86400) && z.Lead >= 0 && z.Lead <= 86400 && z.Duration >= 1 && z.Duration <= 86400 && z.Notes != null) || z.Notes.Any(s => s == null))) return false;
             var o = p.Overlay;
-            if (!Between(o.X, 0, 1) || !Between(o.Y, 0, 1) || !Between(o.Scale, .25, 4) || !Between(o.Margin, -1, 200) || !Between(o.BackgroundAlpha, 0, 100) || !Between(o.ForegroundAlpha, 0, 100) || !Between(o.GlowPower, 0, 100) || !Between(o.AnimationMs, 0, 1500) || (new[] { o.Background, o.Foreground, o.GlowColor }.Any(s => s == null || !System.Text.RegularExpressions.Regex.IsMatch(s, "^#[0-9a-fA-F]{6}$")))) return false;
+            if (!Between(o.X, 0, 1) || !Between(o.Y, 0, 1) || !Between(o.Scale, .25, 4) || !Between(o.Margin, -1, 200) || !Between(o.BackgroundAlpha, 0, 100) || !Between(o.ForegroundAlpha, 0, 100) || !Between(o.GlowPower, 0, 100) || !Between(o.AnimationMs, 0, 1500) || (new[] { o.Background, o.Foreground, o.GlowColor }.Any(s => s == null || !Regex.IsMatch(s, "^#[0-9a-fA-F]{6}$")))) return false;
             var a = p.Audio; if (!Between(a.Volume, 0, 100) || !(new[] { "Signal", "Chime", "Pulse", "Custom" }.Contains(a.Preset))) return false;
             // Without custom audio data, any preset except Custom is accepted.
             if (a.CustomBase64 == null) return a.Preset != "Custom";

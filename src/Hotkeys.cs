@@ -42,11 +42,11 @@ namespace ZoneHelper {
     }
 
     internal sealed class Hotkeys : IDisposable {
-        readonly System.Windows.Interop.HwndSource source;
+        readonly HwndSource source;
         readonly Action<int> command;
         readonly Binding[] active = new Binding[3];
         readonly string[] values = new string[3];
-        public Hotkeys(System.Windows.Interop.HwndSource source, Action<int> command) {
+        public Hotkeys(HwndSource source, Action<int> command) {
             this.source = source;
             this.command = command;
             source.AddHook(Receive);

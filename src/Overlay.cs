@@ -2,13 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Automation.Peers;
-using System.Windows.Controls;
-using System.Windows.Interop;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
 
 namespace ZoneHelper
 {
