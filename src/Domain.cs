@@ -246,7 +246,7 @@ namespace ZoneHelper
             // With a WaitSeconds value, Interval may reach 172800 because it is the wait plus a
             // shrink, and each part is limited to 86400. The shrink part (Interval minus wait)
             // must be at least 1.
-            if (p.Zones.Any(z => !(z != null && z.Interval >= 1 && z.Interval <= (z.WaitSeconds == null ? 86400 : 172800) && (z.WaitSeconds == null || ((z.WaitSeconds >= 0 || !z.WaitSeconds.HasValue) && (z.WaitSeconds <= 86400 || !z.WaitSeconds.HasValue)) && z.Interval - z.WaitSeconds.Value >= 1 && z.Interval - z.WaitSeconds.Value <= 86400) && z.Lead >= 0 && z.Lead <= 86400 && z.Duration >= 1 && z.Duration <= 86400 && z.Notes != null) || z.Notes.Any(s => s == null))) return false;
+            if (p.Zones.Any(z => !(z != null && z.Interval >= 1 && z.Interval <= (z.WaitSeconds == null ? 86400 : 172800) && (z.WaitSeconds == null || (z.WaitSeconds >= 0 && z.WaitSeconds <= 86400) && z.Interval - z.WaitSeconds.Value >= 1 && z.Interval - z.WaitSeconds.Value <= 86400) && z.Lead >= 0 && z.Lead <= 86400 && z.Duration >= 1 && z.Duration <= 86400 && z.Notes != null) || z.Notes.Any(s => s == null))) return false;
             var o = p.Overlay;
             if (!Between(o.X, 0, 1) || !Between(o.Y, 0, 1) || !Between(o.Scale, .25, 4) || !Between(o.Margin, -1, 200) || !Between(o.BackgroundAlpha, 0, 100) || !Between(o.ForegroundAlpha, 0, 100) || !Between(o.GlowPower, 0, 100) || !Between(o.AnimationMs, 0, 1500) || (new[] { o.Background, o.Foreground, o.GlowColor }.Any(s => s == null || !Regex.IsMatch(s, "^#[0-9a-fA-F]{6}$")))) return false;
             var a = p.Audio; if (!Between(a.Volume, 0, 100) || !(new[] { "Signal", "Chime", "Pulse", "Custom" }.Contains(a.Preset))) return false;
