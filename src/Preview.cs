@@ -50,14 +50,14 @@ internal sealed class Preview : FrameworkElement {
         // The demo is not in the visual tree, so it must be measured and arranged by hand or the
         // VisualBrush draws nothing.
         Cards demo = new Cards(options, new[] { CardData.Example }); demo.Measure(new Size(Cards.CardWidth, naturalHeight)); demo.Arrange(new Rect(0, 0, Cards.CardWidth, naturalHeight)); demo.UpdateLayout();
-        VisualBrush brush = new VisualBrush(demo) { Stretch = System.Windows.Media.Stretch.Fill };
-        dc.DrawRectangle(brush, new System.Windows.Media.Pen(Cards.Brush("#62E9F6", 100), 1), panel);
+        VisualBrush brush = new VisualBrush(demo) { Stretch = Stretch.Fill };
+        dc.DrawRectangle(brush, new Pen(Cards.Brush("#62E9F6", 100), 1), panel);
         // Handles go on the corners and edge midpoints; the centre is skipped.
         foreach (double x in new[] { panel.Left, panel.Left + panel.Width / 2, panel.Right }) foreach (double y in new[] { panel.Top, panel.Top + panel.Height / 2, panel.Bottom }) if (x != panel.Left + panel.Width / 2 || y != panel.Top + panel.Height / 2) dc.DrawRectangle(Cards.Brush("#62E9F6", 100), null, new Rect(x - 2.5, y - 2.5, 5, 5));
     }
     static void DrawTerrain(DrawingContext dc, Rect area) {
         dc.PushClip(new RectangleGeometry(area, 7, 7));
-        dc.DrawRectangle(new LinearGradientBrush(System.Windows.Media.Color.FromRgb(23, 54, 72), System.Windows.Media.Color.FromRgb(9, 23, 35), 65), null, area);
+        dc.DrawRectangle(new LinearGradientBrush(Color.FromRgb(23, 54, 72), Color.FromRgb(9, 23, 35), 65), null, area);
         // A fixed seed keeps the terrain identical on every repaint.
         Random random = new Random(20);
         for (int n = 0; n < 5; n++) {
@@ -66,11 +66,11 @@ internal sealed class Preview : FrameworkElement {
                 for (int i = 1; i < 13; i++) p.LineTo(new Point(area.Left + area.Width * i / 12, y + area.Height * (random.NextDouble() - .5) * .32), true, false);
                 p.LineTo(area.BottomRight, true, false); p.LineTo(area.BottomLeft, true, false);
             }
-            dc.DrawGeometry(new SolidColorBrush(System.Windows.Media.Color.FromRgb((byte)(20 - n * 2), (byte)(56 - n * 4), (byte)(64 - n * 5))), new System.Windows.Media.Pen(Cards.Brush("#68A1AA", 22), 1), geometry);
+            dc.DrawGeometry(new SolidColorBrush(Color.FromRgb((byte)(20 - n * 2), (byte)(56 - n * 4), (byte)(64 - n * 5))), new Pen(Cards.Brush("#68A1AA", 22), 1), geometry);
         }
         Point center = new Point(area.X + area.Width * .40, area.Y + area.Height * .66);
-        dc.DrawEllipse(null, new System.Windows.Media.Pen(Cards.Brush("#7CE6EF", 35), 1), center, area.Height * .27, area.Height * .27);
-        dc.DrawEllipse(null, new System.Windows.Media.Pen(Cards.Brush("#7CE6EF", 26), 1), center, area.Height * .34, area.Height * .34); dc.Pop();
+        dc.DrawEllipse(null, new Pen(Cards.Brush("#7CE6EF", 35), 1), center, area.Height * .27, area.Height * .27);
+        dc.DrawEllipse(null, new Pen(Cards.Brush("#7CE6EF", 26), 1), center, area.Height * .34, area.Height * .34); dc.Pop();
     }
     protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e) {
         // The hit area is inflated by 7 so handles drawn just outside the panel can still be
@@ -88,7 +88,7 @@ internal sealed class Preview : FrameworkElement {
         if (!IsMouseCaptured) {
             Rect zone = panel; zone.Inflate(6, 6);
             bool horizontal = Math.Abs(p.X - panel.Left) < 6 || Math.Abs(p.X - panel.Right) < 6, vertical = Math.Abs(p.Y - panel.Top) < 6 || Math.Abs(p.Y - panel.Bottom) < 6;
-            Cursor = !zone.Contains(p) ? System.Windows.Input.Cursors.Arrow : horizontal && vertical ? ((p.X < panel.Left + panel.Width / 2) == (p.Y < panel.Top + panel.Height / 2) ? System.Windows.Input.Cursors.SizeNWSE : System.Windows.Input.Cursors.SizeNESW) : horizontal ? System.Windows.Input.Cursors.SizeWE : vertical ? System.Windows.Input.Cursors.SizeNS : System.Windows.Input.Cursors.SizeAll;
+            Cursor = !zone.Contains(p) ? Cursors.Arrow : horizontal && vertical ? ((p.X < panel.Left + panel.Width / 2) == (p.Y < panel.Top + panel.Height / 2) ? Cursors.SizeNWSE : Cursors.SizeNESW) : horizontal ? Cursors.SizeWE : vertical ? Cursors.SizeNS : Cursors.SizeAll;
             return;
         }
         // Every move is computed from the state at press time, so rounding does not accumulate
